@@ -1,0 +1,10 @@
+namespace ROAHelper.Utils
+{
+	public sealed class QbdtTokenRemover : TokenRemover
+	{
+		public bool DeleteToken()
+		{
+			return true;
+		}
+	}
+}
