@@ -377,4 +377,125 @@ namespace ROAHelper.ConfigHelper
         }
 
     }
+
+    /// <summary>
+    /// Root of CloudServices_endpoints.xml: the environment in use and the endpoints of each.
+    /// </summary>
+    [System.Serializable()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace = "", IsNullable = false)]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    public class Configurations
+    {
+
+        private ConfigurationsEnvironment[] environmentsField;
+
+        private string currentEnvironmentField;
+
+        [System.Xml.Serialization.XmlElementAttribute("Environment")]
+        public ConfigurationsEnvironment[] Environments
+        {
+            get
+            {
+                return this.environmentsField;
+            }
+            set
+            {
+                this.environmentsField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string CurrentEnvironment
+        {
+            get
+            {
+                return this.currentEnvironmentField;
+            }
+            set
+            {
+                this.currentEnvironmentField = value;
+            }
+        }
+    }
+
+    [System.Serializable()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    public class ConfigurationsEnvironment
+    {
+
+        private ConfigurationsEnvironmentURL[] uRLField;
+
+        private string nameField;
+
+        [System.Xml.Serialization.XmlElementAttribute("URL")]
+        public ConfigurationsEnvironmentURL[] URL
+        {
+            get
+            {
+                return this.uRLField;
+            }
+            set
+            {
+                this.uRLField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string Name
+        {
+            get
+            {
+                return this.nameField;
+            }
+            set
+            {
+                this.nameField = value;
+            }
+        }
+    }
+
+    [System.Serializable()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    public class ConfigurationsEnvironmentURL
+    {
+
+        private string serviceNameField;
+
+        private string valueField;
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string ServiceName
+        {
+            get
+            {
+                return this.serviceNameField;
+            }
+            set
+            {
+                this.serviceNameField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlTextAttribute()]
+        public string Value
+        {
+            get
+            {
+                return this.valueField;
+            }
+            set
+            {
+                this.valueField = value;
+            }
+        }
+    }
 }

@@ -51,6 +51,20 @@ namespace ROAHelper.Model
         }
 
         /// <summary>
+        /// Keeps the dependencies object already set in DependencyFactory; the default one is
+        /// created only when none is set.
+        /// </summary>
+        public DRATETIAOptions(String userid, bool isUserIDReadOnly)
+            : this(userid, isUserIDReadOnly, DependencyFactory.GetDependenciesObject())
+        {
+        }
+
+        public DRATETIAOptions(String userid)
+            : this(userid, false)
+        {
+        }
+
+        /// <summary>
         /// Same as the other constructor, and also keeps the given storage provider.
         /// </summary>
         public DRATETIAOptions(

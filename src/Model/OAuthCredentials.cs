@@ -3,8 +3,6 @@ using System.Web;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using DevDefined.OAuth.Consumer;
-using DevDefined.OAuth.Provider;
-using DevDefined.OAuth.Utility;
 using DevDefined.OAuth.Framework;
 using ROAHelper.Utils;
 

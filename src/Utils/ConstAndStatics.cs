@@ -23,6 +23,7 @@ namespace ROAHelper.Utils
 		public static long ROAHELPERTOKENLIFE = 15552000;  // Six months
 
 		public static string DRATETIA_USER_INFO = "/v1/users/me/";
+		public static string IAM_HYDRATION = "https://accounts.platform.vendor.example/v1/hydration";
 		public static string OAUTH_CALLBACK_URL = "qbdt://oauthresponse";
 		public static string OAUTH_CUSTOM_FLOW = "{0}&flow={1}";
 		public static string OAUTH_CUSTOM_PART = "{0}offering_id={1}&username={2}&userid_readonly={3}&show_sign_up_link={4}";

@@ -8,9 +8,7 @@ using System.Web;
 using DevDefined.OAuth.Consumer;
 using DevDefined.OAuth.Framework;
 using ROAHelper.Model;
-using ROAHelper.UtilModel;
 using ROAHelper.View;
-using ROAHelper.UtilModel.QBSdk;
 using System.Windows;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
@@ -18,7 +16,6 @@ using Intuit.Spc.Authorization;
 using Intuit.Spc.Authorization.Data;
 using ROAHelper.Logger;
 using System.Net.Http;
-using ROAHelper.Services;
 using System.Windows.Controls;
 using System.Collections.Specialized;
 

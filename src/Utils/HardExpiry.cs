@@ -1,5 +1,4 @@
 using System;
-using ROAHelper.Authorization;
 using Intuit.Spc.Authorization;
 using System.Threading.Tasks;
 using ROAHelper.Model;

@@ -421,7 +421,7 @@ namespace ROAHelper.Utils
                     {
                         // Only the first full name is used. An empty, non-null list throws here,
                         // which is logged and skips the remaining assignments.
-                        FullName userName = userDetails.FullNames[0];
+                        Intuit.Spc.Authorization.Data.FullName userName = userDetails.FullNames[0];
                         oAuth1Creds.FName = userName.GivenName;
                         oAuth1Creds.LName = userName.Surname;
                     }

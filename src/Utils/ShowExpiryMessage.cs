@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Threading.Tasks;
 using Microsoft.Win32;
 
-using ROAHelper.Authorization;
 using ROAHelper.ConfigHelper;
 using ROAHelper.Utils;
 using System.Configuration.Internal;

@@ -42,6 +42,7 @@ namespace ROAHelper.Utils
         LoginInProcess,
         ProcessingTokens,
         UserCancelledLoginCloseWindow = 10,
-        UserCancelledLoginSkipStep = 11
+        UserCancelledLoginSkipStep = 11,
+        InitComplete = NeedInitalization
     }
 }
