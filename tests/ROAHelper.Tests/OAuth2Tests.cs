@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Specialized;
+using System.Net;
+using System.Web;
+using Intuit.Spc.Authorization;
+using ROAHelper.Model;
+using ROAHelper.Utils;
+using Xunit;
+
+namespace ROAHelper.Tests
+{
+    /// <summary>
+    /// Jobs 1 to 5 on a user signed in through the sign-in SDK's client.
+    /// </summary>
+    public class OAuth2Tests
+    {
+        private const string User = "pat@example.com";
+
+        public OAuth2Tests()
+        {
+            TestHost.Use();
+            DRATETIAHelper.SignOutSync(Options());
+            DRATETIAHelper.FileCloseROACleanup(Options());
+        }
+
+        private static DRATETIAOptions Options()
+        {
+            return new DRATETIAOptions(User, false) { OfferingId = OfferingID.IntuitSbgQuickbooksWinUs };
+        }
+
+        private static void SignIn()
+        {
+            AuthorizationClient client = MigrationAuthorizationClientFactory.CreateAuthorizationClient(Options());
+            client.SignInWithAuthorizationCodeAsync("auth-code", new Uri("https://example.com/redirect")).Wait();
+        }
+
+        [Fact]
+        public void SignInPageRedirectIsRecognizedAndSignsTheUserIn()
+        {
+            AuthorizationClient client = DRATETIAHelper.getActiveClient(Options());
+            Uri signInPage = client.CreateWebSignInRequestAsync(new Uri(Options().OAUTH_CUSTOM_URL), new NameValueCollection { { "username", User } }).Result;
+            Assert.False(DRATETIAHelper.CheckTheRedirectURL(signInPage.AbsoluteUri.Replace("redirect_uri", "next")));
+
+            NameValueCollection query = HttpUtility.ParseQueryString(signInPage.Query);
+            Uri redirect = new Uri(query["redirect_uri"] + "?code=c1&state=" + query["state"]);
+            Assert.True(DRATETIAHelper.CheckTheRedirectURL(redirect.AbsoluteUri));
+
+            Assert.Equal(User, client.SignInWithWebAuthorizationResponseAsync(redirect).Result.Username);
+            Assert.StartsWith("Authorization: Bearer ", DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+        }
+
+        [Fact]
+        public void HeaderIsGivenToASignedInUserOnly()
+        {
+            Assert.Equal(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+            SignIn();
+            Assert.StartsWith("Authorization: Bearer ", DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+            Assert.StartsWith("Bearer ", DRATETIAHelper.GetOAuth2Header(Options())[HttpRequestHeader.Authorization]);
+            DRATETIAHelper.SignOutSync(Options());
+            Assert.Equal(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+        }
+
+        [Theory]
+        [InlineData(403, true)]
+        [InlineData(499, true)]
+        [InlineData(500, false)]
+        public void OnlyAuthorizationFailuresAskForARefresh(int status, bool authorizationFailure)
+        {
+            TestHost.Services.Reply("/status", status, string.Empty);
+            WebException wex = Assert.Throws<WebException>(() => WebRequest.Create(TestHost.Services.BaseUrl + "/status").GetResponse());
+            Assert.Equal(authorizationFailure, DRATETIAHelper.isAuthorizationFailure(wex));
+            Assert.False(DRATETIAHelper.isAuthorizationFailure(new WebException("no response")));
+        }
+
+        [Fact]
+        public void SignedInUserIsRefreshedIdentifiedAndSignedOut()
+        {
+            SignIn();
+            string header = DRATETIAHelper.GetOAuth2HeaderInfo(false, User);
+            Assert.True(DRATETIAHelper.doRefreshAuthTokens(Options()));
+            Assert.NotEqual(header, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+
+            AuthorizationClient client = DRATETIAHelper.getActiveClient(Options());
+            string authId = client.RetrieveUserInfoAsync().Result.UserId;
+            Assert.Equal(authId, DRATETIAHelper.GetAuthID(User));
+
+            string scope = null, appToken = null, offeringId = null, slot = null;
+            DRATETIAHelper.FillRequiredDetailsForIDP(ref scope, ref appToken, ref offeringId, ref slot);
+            Assert.Equal(new[] { "Tenant", ConstAndStatics.APPTOKEN_QBDT_E2E, "Intuit.sbg.quickbooks-win-us", User }, new[] { scope, appToken, offeringId, slot });
+
+            // Closing a company file drops the cached clients, not the sign-in.
+            DRATETIAHelper.FileCloseROACleanup(Options());
+            Assert.NotSame(client, DRATETIAHelper.getActiveClient(Options()));
+            Assert.Equal(authId, DRATETIAHelper.GetAuthID(User));
+
+            DRATETIAHelper.SignOutFromTokens("PAYMENTS", User);
+            Assert.NotEqual(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+            DRATETIAHelper.SignOutFromTokens("QBDT", User);
+            Assert.Equal(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+        }
+
+        [Fact]
+        public void HydrationLinkIsAskedForWithTheUsersHeader()
+        {
+            const string page = "https://page.example/premfa?LK=1";
+            TestHost.Services.Reply("/v1/hydration", 200, "{\"url\":\"https://hydrated.example/x\"}");
+            Assert.Equal(string.Empty, OAuthWebRequestProcessor.GetHydrationURLFromIAMOAuth2(page, Options()));
+
+            SignIn();
+            Assert.Equal("https://hydrated.example/x", OAuthWebRequestProcessor.GetHydrationURLFromIAMOAuth2(page, Options()));
+            SeenRequest request = TestHost.Services.Last("/v1/hydration");
+            Assert.StartsWith("Bearer ", request.Authorization);
+            Assert.Equal(page, new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, string>>(request.Body)["url"]);
+
+            TestHost.Services.Reply("/v1/hydration", 500, string.Empty);
+            Assert.Equal(string.Empty, OAuthWebRequestProcessor.GetHydrationURLFromIAMOAuth2(page, Options()));
+        }
+    }
+}
