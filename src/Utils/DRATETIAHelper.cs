@@ -420,7 +420,7 @@ namespace ROAHelper.Utils
                         // Splits on the first '=' only, keeping two parts. A pair with no '='
                         // throws IndexOutOfRange, which becomes
                         // ErrorExtractVerifierAndAccessToken.
-                        string[] keyValuePair = s.Split('=');
+                        string[] keyValuePair = s.Split(new[] { '=' }, 2);
                         nvc.Add(keyValuePair[0], keyValuePair[1]);
                     }
                     );

@@ -57,7 +57,7 @@ namespace ROAHelper.Tests
         public void VerifierIsExchangedForTheUsersTokensAndProfile()
         {
             TestHost.Services.Reply(RequestTokenPath, 200, "oauth_token=rt&oauth_token_secret=rts");
-            TestHost.Services.Reply(AccessTokenPath, 200, "oauth_token=at&oauth_token_secret=ats");
+            TestHost.Services.Reply(AccessTokenPath, 200, "oauth_token=at&oauth_token_secret=ats%3D");
             TestHost.Services.Reply(UsersMe, 200, "{\"userId\":\"42\",\"username\":\"pat@example.com\",\"fullName\":[{\"givenName\":\"Pat\",\"surName\":\"Lee\"}]}");
             OAuthCredentials consumer = new OAuthCredentials() { ConsumerKey = "ck", ConsumerKeySecret = "cs" };
 
@@ -72,8 +72,8 @@ namespace ROAHelper.Tests
             SeenRequest exchange = TestHost.Services.Last(AccessTokenPath);
             Assert.True(TestHost.Services.IsSignedWith(exchange, "cs", "rts"));
             Assert.Equal(new[] { "rt", "v1" }, new[] { exchange.OAuth["oauth_token"], exchange.OAuth["oauth_verifier"] });
-            Assert.True(TestHost.Services.IsSignedWith(TestHost.Services.Last(UsersMe), "cs", "ats"));
-            Assert.Equal(new[] { "Pat", "Lee", "42", "pat@example.com", "at", "ats" },
+            Assert.True(TestHost.Services.IsSignedWith(TestHost.Services.Last(UsersMe), "cs", "ats="));
+            Assert.Equal(new[] { "Pat", "Lee", "42", "pat@example.com", "at", "ats=" },
                 new[] { user.FName, user.LName, user.AuthId, user.Email, user.AccessKey, user.AccessKeySecret });
 
             Assert.Null(DRATETIAHelper.ExtractVerifierAndAccessToken(new[] { "denied" }, session, consumer, requestToken, Options()));

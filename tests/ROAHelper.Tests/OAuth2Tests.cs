@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Net;
+using System.Threading.Tasks;
 using System.Web;
 using Intuit.Spc.Authorization;
 using ROAHelper.Model;
@@ -28,32 +29,32 @@ namespace ROAHelper.Tests
             return new DRATETIAOptions(User, false) { OfferingId = OfferingID.IntuitSbgQuickbooksWinUs };
         }
 
-        private static void SignIn()
+        private static Task SignIn()
         {
             AuthorizationClient client = MigrationAuthorizationClientFactory.CreateAuthorizationClient(Options());
-            client.SignInWithAuthorizationCodeAsync("auth-code", new Uri("https://example.com/redirect")).Wait();
+            return client.SignInWithAuthorizationCodeAsync("auth-code", new Uri("https://example.com/redirect"));
         }
 
         [Fact]
-        public void SignInPageRedirectIsRecognizedAndSignsTheUserIn()
+        public async Task SignInPageRedirectIsRecognizedAndSignsTheUserIn()
         {
             AuthorizationClient client = DRATETIAHelper.getActiveClient(Options());
-            Uri signInPage = client.CreateWebSignInRequestAsync(new Uri(Options().OAUTH_CUSTOM_URL), new NameValueCollection { { "username", User } }).Result;
+            Uri signInPage = await client.CreateWebSignInRequestAsync(new Uri(Options().OAUTH_CUSTOM_URL), new NameValueCollection { { "username", User } });
             Assert.False(DRATETIAHelper.CheckTheRedirectURL(signInPage.AbsoluteUri.Replace("redirect_uri", "next")));
 
             NameValueCollection query = HttpUtility.ParseQueryString(signInPage.Query);
             Uri redirect = new Uri(query["redirect_uri"] + "?code=c1&state=" + query["state"]);
             Assert.True(DRATETIAHelper.CheckTheRedirectURL(redirect.AbsoluteUri));
 
-            Assert.Equal(User, client.SignInWithWebAuthorizationResponseAsync(redirect).Result.Username);
+            Assert.Equal(User, (await client.SignInWithWebAuthorizationResponseAsync(redirect)).Username);
             Assert.StartsWith("Authorization: Bearer ", DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
         }
 
         [Fact]
-        public void HeaderIsGivenToASignedInUserOnly()
+        public async Task HeaderIsGivenToASignedInUserOnly()
         {
             Assert.Equal(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
-            SignIn();
+            await SignIn();
             Assert.StartsWith("Authorization: Bearer ", DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
             Assert.StartsWith("Bearer ", DRATETIAHelper.GetOAuth2Header(Options())[HttpRequestHeader.Authorization]);
             DRATETIAHelper.SignOutSync(Options());
@@ -73,15 +74,15 @@ namespace ROAHelper.Tests
         }
 
         [Fact]
-        public void SignedInUserIsRefreshedIdentifiedAndSignedOut()
+        public async Task SignedInUserIsRefreshedIdentifiedAndSignedOut()
         {
-            SignIn();
+            await SignIn();
             string header = DRATETIAHelper.GetOAuth2HeaderInfo(false, User);
             Assert.True(DRATETIAHelper.doRefreshAuthTokens(Options()));
             Assert.NotEqual(header, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
 
             AuthorizationClient client = DRATETIAHelper.getActiveClient(Options());
-            string authId = client.RetrieveUserInfoAsync().Result.UserId;
+            string authId = (await client.RetrieveUserInfoAsync()).UserId;
             Assert.Equal(authId, DRATETIAHelper.GetAuthID(User));
 
             string scope = null, appToken = null, offeringId = null, slot = null;
@@ -100,13 +101,13 @@ namespace ROAHelper.Tests
         }
 
         [Fact]
-        public void HydrationLinkIsAskedForWithTheUsersHeader()
+        public async Task HydrationLinkIsAskedForWithTheUsersHeader()
         {
             const string page = "https://page.example/premfa?LK=1";
             TestHost.Services.Reply("/v1/hydration", 200, "{\"url\":\"https://hydrated.example/x\"}");
             Assert.Equal(string.Empty, OAuthWebRequestProcessor.GetHydrationURLFromIAMOAuth2(page, Options()));
 
-            SignIn();
+            await SignIn();
             Assert.Equal("https://hydrated.example/x", OAuthWebRequestProcessor.GetHydrationURLFromIAMOAuth2(page, Options()));
             SeenRequest request = TestHost.Services.Last("/v1/hydration");
             Assert.StartsWith("Bearer ", request.Authorization);

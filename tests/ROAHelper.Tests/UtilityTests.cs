@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Threading.Tasks;
 using ROAHelper.ConfigHelper;
 using ROAHelper.Logger;
 using ROAHelper.Model;
@@ -55,7 +56,7 @@ namespace ROAHelper.Tests
         }
 
         [Fact]
-        public void ResponsesAreCheckedForLengthAndJson()
+        public async Task ResponsesAreCheckedForLengthAndJson()
         {
             NameValueCollection headers = new NameValueCollection { { "Content-Length", "3" } };
             HttpUtilities.ValidateResponseContent(headers, new byte[3]);
@@ -64,7 +65,7 @@ namespace ROAHelper.Tests
 
             HttpResponseMessage message = new HttpResponseMessage() { Content = new ByteArrayContent(new byte[2]) };
             message.Content.Headers.ContentLength = 3;
-            Assert.ThrowsAsync<NetworkException>(() => HttpUtilities.ValidateResponseContent(message)).Wait();
+            await Assert.ThrowsAsync<NetworkException>(() => HttpUtilities.ValidateResponseContent(message));
 
             Assert.True(HttpUtilities.IsContentTypeJsonUtf8("application/json"));
             Assert.True(HttpUtilities.IsContentTypeJsonUtf8("Application/JSON; charset=utf-8"));
