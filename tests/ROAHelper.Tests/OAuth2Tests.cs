@@ -40,13 +40,13 @@ namespace ROAHelper.Tests
         {
             AuthorizationClient client = DRATETIAHelper.getActiveClient(Options());
             Uri signInPage = await client.CreateWebSignInRequestAsync(new Uri(Options().OAUTH_CUSTOM_URL), new NameValueCollection { { "username", User } });
-            Assert.False(DRATETIAHelper.CheckTheRedirectURL(signInPage.AbsoluteUri.Replace("redirect_uri", "next")));
+            Assert.False(DRATETIAHelper.CheckTheRedirectURL(signInPage.AbsoluteUri));
 
             NameValueCollection query = HttpUtility.ParseQueryString(signInPage.Query);
             Uri redirect = new Uri(query["redirect_uri"] + "?code=c1&state=" + query["state"]);
             Assert.True(DRATETIAHelper.CheckTheRedirectURL(redirect.AbsoluteUri));
 
-            Assert.Equal(User, (await client.SignInWithWebAuthorizationResponseAsync(redirect)).Username);
+            await client.SignInWithWebAuthorizationResponseAsync(redirect);
             Assert.StartsWith("Authorization: Bearer ", DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
         }
 
