@@ -108,11 +108,13 @@ namespace ROAHelper.View
             {
                 return false;
             }
-            // The callback carries oauth_verifier=<verifier> among its query parameters.
-            string verifierPart = Array.Find(uri.Query.TrimStart('?').Split('&'), part => part.StartsWith("oauth_verifier=")) ?? string.Empty;
+            // The callback carries the verifier among its query parameters; without one nothing is
+            // exchanged.
+            string verifier = HttpUtilities.ParseQueryString(uri)["oauth_verifier"];
+            string[] oauthReturns = verifier == null ? new[] { string.Empty } : new[] { "oauth_verifier", verifier };
             CompleteSignIn(() =>
             {
-                OAuthCred = DRATETIAHelper.ExtractVerifierAndAccessToken(verifierPart.Split('='), SessionHelper.Session,
+                OAuthCred = DRATETIAHelper.ExtractVerifierAndAccessToken(oauthReturns, SessionHelper.Session,
                     SessionHelper.Credentials, SessionHelper.RequestToken, DRATETIAOptions);
                 return Task.FromResult(0);
             });
