@@ -1168,6 +1168,7 @@ namespace ROAHelper.Utils
 
                 var webResponse = request.GetResponse();
                 string data = new StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+                webResponse.Close();
 
                 if (!string.IsNullOrEmpty(data))
                 {

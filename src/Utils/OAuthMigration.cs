@@ -134,6 +134,7 @@ namespace ROAHelper.Utils
                 Stream objStream = webRequest.GetResponse().GetResponseStream();
                 StreamReader objReader = new StreamReader(objStream);
                 objReader.ReadToEnd();
+                objReader.Close();
             }
             catch (WebException wex)
             {
@@ -266,6 +267,7 @@ namespace ROAHelper.Utils
                     Stream objStream = webRequest.GetResponse().GetResponseStream();
                     StreamReader objReader = new StreamReader(objStream);
                     result = objReader.ReadToEnd();
+                    objReader.Close();
                 }
                 catch (WebException wex)
                 {

@@ -31,8 +31,7 @@ namespace ROAHelper.Tests
 
         private static Task SignIn()
         {
-            AuthorizationClient client = MigrationAuthorizationClientFactory.CreateAuthorizationClient(Options());
-            return client.SignInWithAuthorizationCodeAsync("auth-code", new Uri("https://example.com/redirect"));
+            return TestHost.SignIn(Options());
         }
 
         [Fact]

@@ -8,6 +8,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using Intuit.Spc.Authorization;
+using ROAHelper.Model;
 using ROAHelper.Utils;
 using Xunit;
 
@@ -97,10 +100,17 @@ namespace ROAHelper.Tests
                 Func<SeenRequest, Tuple<int, string>> route;
                 Tuple<int, string> reply = Routes.TryGetValue(seen.Path, out route) ? route(seen) : Tuple.Create(404, "not found");
                 byte[] body = Encoding.UTF8.GetBytes(reply.Item2);
-                context.Response.StatusCode = reply.Item1;
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.StatusCode = reply.Item1;
+                    context.Response.ContentLength64 = body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+                catch (Exception)
+                {
+                    // The client gave up waiting (a timeout test).
+                }
             }
         }
 
@@ -150,7 +160,43 @@ namespace ROAHelper.Tests
                 "<URL ServiceName=\"DRATETIA\">" + Services.BaseUrl + "</URL>" +
                 "<URL ServiceName=\"IppOAuth\">" + Services.BaseUrl + "</URL>" +
                 "<URL ServiceName=\"IAM_HYDRATION\">" + Services.BaseUrl + "/v1/hydration</URL>" +
+                "<URL ServiceName=\"OAUTH_MIGRATE\">" + Services.BaseUrl + "/oauth2/v1/tokens/migrate</URL>" +
+                "<URL ServiceName=\"OAUTH1_REVOKE\">" + Services.BaseUrl + "/oauth/v1/revoke_access_token</URL>" +
                 "</Environment></Configurations>");
+            Directory.CreateDirectory(HostFile("components/ROAHelper"));
+            Environment.SetEnvironmentVariable("FEATURESBRIDGE_DATA", Dependencies.DataFolder);
+        }
+
+        public static string HostFile(string name)
+        {
+            return Path.Combine(Dependencies.DataFolder, name);
+        }
+
+        /// <summary>
+        /// Leaves the library its default dependencies, as the application does: ProxyToQb over the
+        /// FeaturesBridge stand-in, whose data folder is the test data folder, with the host's
+        /// settings and ROAHelper.ini given.
+        /// </summary>
+        public static void UseHost(string featuresBridgeIni, string roaHelperIni = "")
+        {
+            DependencyFactory.CreateDependenciesObjectForQBDT();
+            File.WriteAllText(HostFile("FeaturesBridge.ini"), featuresBridgeIni);
+            File.WriteAllText(HostFile("components/ROAHelper/ROAHelper.ini"), roaHelperIni);
+            File.Delete(HostFile("FeaturesBridge-calls.txt"));
+        }
+
+        /// <summary>
+        /// What the library told the host since UseHost, a line a call.
+        /// </summary>
+        public static string[] HostCalls()
+        {
+            return File.Exists(HostFile("FeaturesBridge-calls.txt")) ? File.ReadAllLines(HostFile("FeaturesBridge-calls.txt")) : new string[0];
+        }
+
+        public static Task SignIn(DRATETIAOptions options)
+        {
+            AuthorizationClient client = MigrationAuthorizationClientFactory.CreateAuthorizationClient(options);
+            return client.SignInWithAuthorizationCodeAsync("auth-code", new Uri("https://example.com/redirect"));
         }
 
         /// <summary>
