@@ -18,6 +18,8 @@ namespace ROAHelper.Tests
         private const string User = "pat@example.com";
         private const string Submitted = "{\"submitted\":\"false\",\"error_code\":\"0\"}";
         private static readonly string Ecr = "[SBSSettings]\nPREMFA=" + TestHost.Services.BaseUrl + "/ecr\n";
+        // The host's alert days replace the caller's; the stand-in SDK signs out after 180 days.
+        private static readonly string NearSignOut = Ecr + "[FeaturesBridge]\nGetNumberOfDaysForTokenAlert=200\n";
 
         public HostTests()
         {
@@ -69,15 +71,14 @@ namespace ROAHelper.Tests
         public async Task PreMfaPageOpensThroughTheHostWhenSignOutIsNear()
         {
             const string link = "https://camps.vendor.example/app/qbdtroa/index.html?LK=123412341234123&username=pat@example.com&cid=qbdtpremfa-core-01&offeringId=Intuit.sbg.quickbooks-win-us";
-            // The host's alert days replace the caller's 1; the stand-in SDK signs out after 180.
-            TestHost.UseHost(Ecr + "[FeaturesBridge]\nGetNumberOfDaysForTokenAlert=200\n");
+            TestHost.UseHost(NearSignOut);
             TestHost.Services.Reply("/ecr", 200, Submitted);
             TestHost.Services.Reply("/v1/hydration", 500, string.Empty);
             await TestHost.SignIn(Options());
             Assert.Equal((int)EPreMfaReturnCode.ECR_SUBMITTED, ShowExpiryMessage.ShowPreMFAScreenForCore(User, string.Empty, true, 1, "1234-1234-1234-123"));
             Assert.Equal(new[] { "OpenQBPreMFABrowser\t" + link + "\t" }, TestHost.HostCalls());
 
-            TestHost.UseHost(Ecr + "[FeaturesBridge]\nGetNumberOfDaysForTokenAlert=200\n");
+            TestHost.UseHost(NearSignOut);
             TestHost.Services.Reply("/v1/hydration", 200, "{\"url\":\"https://hydrated.example/premfa\"}");
             ShowExpiryMessage.ShowPreMFAScreenForCore(User, string.Empty, true, 1, "1234-1234-1234-123");
             Assert.Contains(link, TestHost.Services.Last("/v1/hydration").Body);
@@ -87,7 +88,7 @@ namespace ROAHelper.Tests
         [Fact]
         public async Task PreMfaPageStaysClosedUntilEcrIsSubmittedAndSignOutIsNear()
         {
-            TestHost.UseHost(Ecr + "[FeaturesBridge]\nGetNumberOfDaysForTokenAlert=200\n");
+            TestHost.UseHost(NearSignOut);
             TestHost.Services.Reply("/ecr", 200, "{\"submitted\":\"true\",\"error_code\":\"0\"}");
             await TestHost.SignIn(Options());
             Assert.Equal((int)EPreMfaReturnCode.ECR_NOT_SUBMITTED, ShowExpiryMessage.ShowPreMFAScreenForCore(User, string.Empty, true, 1, string.Empty));
