@@ -61,8 +61,8 @@ namespace ROAHelper
                     mAuthorizationClient = CreateAuthorizationClientUsingCustomSecureStorageProvider(options);
                     mAuthClientMap.Add(offeringString, mAuthorizationClient);
                 }
+                return mAuthorizationClient;
             }
-            return mAuthorizationClient;
         }
 
         /// <summary>
@@ -70,7 +70,10 @@ namespace ROAHelper
         /// builds a new client.
         /// </summary>
         public static void ROACleanup(DRATETIAOptions options) {
-            mAuthClientMap.Clear();
+            lock (syncRoot)
+            {
+                mAuthClientMap.Clear();
+            }
         }
 
         private static AuthorizationClient CreateAuthorizationClientUsingCustomSecureStorageProvider(DRATETIAOptions options)

@@ -83,7 +83,7 @@ namespace ROAHelper
                     String value = pair[1].Trim();
 
                     // this helps us unscramble foo=This+is+an+argument%21
-                    value = Uri.UnescapeDataString(value);
+                    value = Uri.UnescapeDataString(value.Replace('+', ' '));
 
                     namevalueCollection.Add(key, value);
                 }

@@ -175,11 +175,11 @@ namespace ROAHelper.ConfigHelper
         {
             if (File.Exists(this.xmlFilePath))
             {
-                TextReader reader = new StreamReader(this.xmlFilePath);
-                XmlSerializer xmlSerializer = new XmlSerializer(this.type);
-                object obj = xmlSerializer.Deserialize(reader);
-                reader.Close();
-                return obj;
+                using (TextReader reader = new StreamReader(this.xmlFilePath))
+                {
+                    XmlSerializer xmlSerializer = new XmlSerializer(this.type);
+                    return xmlSerializer.Deserialize(reader);
+                }
             }
             else
             {
@@ -218,10 +218,11 @@ namespace ROAHelper.ConfigHelper
         {
             if (File.Exists(this.xmlFilePath))
             {
-                TextWriter writer = new StreamWriter(this.xmlFilePath);
-                XmlSerializer xmlSerializer = new XmlSerializer(this.type);
-                xmlSerializer.Serialize(writer, obj);
-                writer.Close();
+                using (TextWriter writer = new StreamWriter(this.xmlFilePath))
+                {
+                    XmlSerializer xmlSerializer = new XmlSerializer(this.type);
+                    xmlSerializer.Serialize(writer, obj);
+                }
             }
         }
 

@@ -54,9 +54,13 @@ namespace ROAHelper.Model
                 LName = lname;
             }
 
+            if (!String.IsNullOrEmpty(authId))
+            {
+                AuthId = authId;
+            }
             if (!String.IsNullOrEmpty(email))
             {
-                AuthId = email;
+                Email = email;
             }
         }
 

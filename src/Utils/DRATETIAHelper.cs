@@ -826,14 +826,13 @@ namespace ROAHelper.Utils
 
 
 
-                // GetHeader runs on a pool thread and is waited on with Result, so a caller on the
-                // UI thread does not deadlock on a captured context. A failure inside comes back
-                // as AggregateException, which the WebException catch below does not match and
-                // which escapes to the caller.
+                // GetHeader runs on a pool thread and is waited on, so a caller on the UI thread
+                // does not deadlock on a captured context. GetResult rethrows a WebException from
+                // inside as it is, for the catch below.
                 authorizationHeaders = Task.Run<WebHeaderCollection>(() =>
                     GetHeader(dratetiaOpts)
 
-                ).Result;
+                ).GetAwaiter().GetResult();
             }
             catch (WebException wex)
             {
@@ -976,7 +975,7 @@ namespace ROAHelper.Utils
 
         /// <summary>
         /// Returns null rather than throwing for a null client, a non-Authorized state, or any
-        /// exception, so the refresh retry in GetOAuth2Header never sees a failure from here.
+        /// exception but a WebException, which GetOAuth2Header's refresh retry needs.
         /// </summary>
         private async static Task<WebHeaderCollection> GetHeader(DRATETIAOptions dratetiaOpts)
         {
@@ -994,7 +993,7 @@ namespace ROAHelper.Utils
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is WebException))
             {
                 TraceMessageLocal.Error("GetHeader Exception: " + ex.ToString());
             }
@@ -1188,6 +1187,7 @@ namespace ROAHelper.Utils
                 if (responseErr != null)
                 {
                     errMsg = new StreamReader(responseErr.GetResponseStream()).ReadToEnd();
+                    responseErr.Close();
                 }
 
                 result = errMsg;

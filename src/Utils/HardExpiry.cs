@@ -16,7 +16,7 @@ namespace ROAHelper.Utils
 			m_option = options;
 		}
 
-		public async void SignOut(ROAHelper.Model.DRATETIAOptions options)
+		public async Task SignOut(ROAHelper.Model.DRATETIAOptions options)
 		{
 			AuthorizationClient client = AuthorizationClientFactory.CreateAuthorizationClient(options);
 			if (client != null)
@@ -73,7 +73,7 @@ namespace ROAHelper.Utils
 
 		public void Expire(bool isPaymentId)
 		{
-			SignOut(m_option);
+			Task.Run(() => SignOut(m_option)).Wait();
 			TokenExpiry expiry = new TokenExpiry();
 			expiry.SetVersionToDB(isPaymentId);
 		}

@@ -678,8 +678,8 @@ namespace ROAHelper.Utils
         private SortedDictionary<int, string> GetValidDatFilesInOrder(string[] dirs)
         {
             
-            // Keys are unique. A second folder that yields the same number makes Add throw, and
-            // the catch then returns only the folders added before it.
+            // Keys are unique. Of two folders that yield the same number, the first one found is
+            // kept.
             SortedDictionary<int, string> validDirs = new SortedDictionary<int, string>(Comparer<int>.Create((x, y) => y.CompareTo(x)));
 
             try
@@ -724,7 +724,7 @@ namespace ROAHelper.Utils
                                 strRet = strRet.Substring(0, 2);
                             }
                             
-                            if (!string.IsNullOrEmpty(strRet))
+                            if (!string.IsNullOrEmpty(strRet) && !validDirs.ContainsKey(Convert.ToInt32(strRet)))
                             {
                                 // We have a valid dat file here.
                                 validDirs.Add(Convert.ToInt32(strRet), pathToDatFile);

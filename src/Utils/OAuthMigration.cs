@@ -139,6 +139,8 @@ namespace ROAHelper.Utils
             catch (WebException wex)
             {
                 TraceMessageLocal.Error("RevokeAuth1Token Web Exception: " + wex.ToString());
+                if (wex.Response != null)
+                    wex.Response.Close();
             }
             catch (NetworkException exs)
             {
@@ -275,6 +277,8 @@ namespace ROAHelper.Utils
                     WebResponse errorResponse = wex.Response;
                     TraceMessageLocal.Error("OAUTH2 MIGRATION - GetAuthCodeUsingAPI Web Exception: " + wex.ToString());
                     TraceMessageLocal.Error("OAUTH2 MIGRATION - GetAuthCodeUsingAPI Web Exception - Response: " + (errorResponse != null ? errorResponse.ToString() : string.Empty));
+                    if (errorResponse != null)
+                        errorResponse.Close();
                     failureString = GetFailureString(failureString, MigrationLog, " exception : ", wex.Message);
                 }
                 catch (NetworkException exs)

@@ -203,17 +203,17 @@ namespace ROAHelper.Utils
 
 				if (!string.IsNullOrEmpty(options.UserEmailID))
 				{
-					strPreMFALink = strPreMFALink + "&username=" + options.UserEmailID;
+					strPreMFALink = strPreMFALink + (strPreMFALink.Contains("?") ? "&" : "?") + "username=" + Uri.EscapeDataString(options.UserEmailID);
 				}
 
 				if (!string.IsNullOrEmpty(cid))
 				{
-					strPreMFALink = strPreMFALink + "&cid=" + cid;
+					strPreMFALink = strPreMFALink + (strPreMFALink.Contains("?") ? "&" : "?") + "cid=" + cid;
 				}
 
 				if (!string.IsNullOrEmpty(options.OfferingIDString))
 				{
-					strPreMFALink = strPreMFALink + "&offeringId=" + options.OfferingIDString;
+					strPreMFALink = strPreMFALink + (strPreMFALink.Contains("?") ? "&" : "?") + "offeringId=" + options.OfferingIDString;
 				}
 
 				strHydrationURL = OAuthWebRequestProcessor.GetHydrationURLFromIAMOAuth2(strPreMFALink, options);

@@ -65,12 +65,20 @@ namespace ROAHelper.Tests
             Assert.False(ManageOAuthToken.ManageToken(User, false, string.Empty, false));
             Assert.NotEqual(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
             Assert.Empty(TestHost.HostCalls());
+
+            // A sign-out that fails is reported, and no version is recorded.
+            TestHost.UseHost(string.Empty);
+            TestHost.Use();
+            TestHost.Dependencies.QbwIniFailure = new InvalidOperationException("sign-out failed");
+            DRATETIAHelper.FileCloseROACleanup(Options());
+            Assert.False(ManageOAuthToken.ManageToken(User, false, string.Empty, false));
+            Assert.Empty(TestHost.HostCalls());
         }
 
         [Fact]
         public async Task PreMfaPageOpensThroughTheHostWhenSignOutIsNear()
         {
-            const string link = "https://camps.vendor.example/app/qbdtroa/index.html?LK=123412341234123&username=pat@example.com&cid=qbdtpremfa-core-01&offeringId=Intuit.sbg.quickbooks-win-us";
+            const string link = "https://camps.vendor.example/app/qbdtroa/index.html?LK=123412341234123&username=pat%40example.com&cid=qbdtpremfa-core-01&offeringId=Intuit.sbg.quickbooks-win-us";
             TestHost.UseHost(NearSignOut);
             TestHost.Services.Reply("/ecr", 200, Submitted);
             TestHost.Services.Reply("/v1/hydration", 500, string.Empty);

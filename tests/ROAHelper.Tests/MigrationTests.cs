@@ -110,6 +110,8 @@ namespace ROAHelper.Tests
             Assert.StartsWith("client_id=", request.Body);
             OAuthCredentials creds = MigrateDatFile.Instance.OAuthCreds;
             Assert.Equal(new[] { Pat, DRATETIAHelper.GetAuthID(Pat), "InvalidAccessKey" }, new[] { creds.Email, creds.AuthId, creds.AccessKey });
+            creds.SetOauthKeys(null, null, string.Empty, null, "42", "sam@example.com", null, null);
+            Assert.Equal(new[] { "sam@example.com", "42", "InvalidAccessKey" }, new[] { creds.Email, creds.AuthId, creds.AccessKey });
             Assert.StartsWith("Authorization: Bearer ", DRATETIAHelper.GetOAuth2HeaderInfo(false, Pat));
             Assert.NotNull(Tracked("oAuth2_Migration_FileOpen_Success"));
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Intuit.Spc.Authorization;
@@ -97,6 +98,26 @@ namespace ROAHelper.Tests
             Assert.NotEqual(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
             DRATETIAHelper.SignOutFromTokens("QBDT", User);
             Assert.Equal(string.Empty, DRATETIAHelper.GetOAuth2HeaderInfo(false, User));
+        }
+
+        [Fact]
+        public void ClientsAskedForAtOnceAreEachTheirOwnOfferings()
+        {
+            int wrong = 0;
+            Action<string> askForNewClients = caller =>
+            {
+                for (int i = 0; i < 20000; i++)
+                {
+                    DRATETIAOptions options = new DRATETIAOptions(User, false) { FlowString = caller + i };
+                    AuthorizationClient client = DRATETIAHelper.getActiveClient(options);
+                    if (client == null || client != DRATETIAHelper.getActiveClient(options))
+                        Interlocked.Increment(ref wrong);
+                }
+            };
+            Task.WaitAll(Task.Factory.StartNew(() => askForNewClients("a"), TaskCreationOptions.LongRunning),
+                Task.Factory.StartNew(() => askForNewClients("b"), TaskCreationOptions.LongRunning));
+            DRATETIAHelper.FileCloseROACleanup(Options());
+            Assert.Equal(0, wrong);
         }
 
         [Fact]

@@ -27,10 +27,12 @@ namespace ROAHelper.Tests
     {
         public readonly string DataFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hostdata") + Path.DirectorySeparatorChar;
         public readonly Dictionary<string, int> Ini = new Dictionary<string, int>();
+        /// <summary>Thrown by GetQbwINI, which each new sign-in client asks, when set.</summary>
+        public Exception QbwIniFailure;
 
         public IntPtr GetQBMainWindow() { return IntPtr.Zero; }
         public int GetINI(string keySection, string keyName) { int value; return Ini.TryGetValue(keySection + "/" + keyName, out value) ? value : 0; }
-        public int GetQbwINI(string keySection, string keyName) { return 0; }
+        public int GetQbwINI(string keySection, string keyName) { if (QbwIniFailure != null) throw QbwIniFailure; return 0; }
         public string GetLogFileDirectory() { return DataFolder; }
         public string GetDataFolder() { return DataFolder; }
     }
@@ -205,6 +207,7 @@ namespace ROAHelper.Tests
         public static void Use()
         {
             Dependencies.Ini.Clear();
+            Dependencies.QbwIniFailure = null;
             DependencyFactory.SetDependenciesObject(Dependencies);
         }
     }
