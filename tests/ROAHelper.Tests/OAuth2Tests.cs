@@ -101,7 +101,7 @@ namespace ROAHelper.Tests
         }
 
         [Fact]
-        public void ClientsAskedForAtOnceAreEachTheirOwnOfferings()
+        public async Task ClientsAskedForAtOnceAreEachTheirOwnOfferings()
         {
             int wrong = 0;
             Action<string> askForNewClients = caller =>
@@ -114,7 +114,7 @@ namespace ROAHelper.Tests
                         Interlocked.Increment(ref wrong);
                 }
             };
-            Task.WaitAll(Task.Factory.StartNew(() => askForNewClients("a"), TaskCreationOptions.LongRunning),
+            await Task.WhenAll(Task.Factory.StartNew(() => askForNewClients("a"), TaskCreationOptions.LongRunning),
                 Task.Factory.StartNew(() => askForNewClients("b"), TaskCreationOptions.LongRunning));
             DRATETIAHelper.FileCloseROACleanup(Options());
             Assert.Equal(0, wrong);
