@@ -72,8 +72,8 @@ namespace ROAHelper.Utils
         /// </summary>
         public static void HideScriptErrors(WebBrowser wb, bool Hide)
         {
-            var GetScriptErrorSupression = DRATETIAHelper.ProxyToQbInst.GetINI("ROAHELPER", "SUPPRESS_SCRIPTS");
-            if (GetScriptErrorSupression > 0)
+            var suppressScripts = DRATETIAHelper.ProxyToQbInst.GetINI("ROAHELPER", "SUPPRESS_SCRIPTS");
+            if (suppressScripts > 0)
             {
                 var fiComWebBrowser = typeof(WebBrowser).GetField("_axIWebBrowser2",
                         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
@@ -130,25 +130,23 @@ namespace ROAHelper.Utils
                     AdditionalRequest = string.Format(ConstAndStatics.OAUTH_CUSTOM_FLOW, AdditionalRequest, dratetiaOption.FlowString);
                 }
 
-                var tokenLife = "TOKENLIFE";
-                long data = 0;
-                data = ProxyToQbInst.GetINI("ROAHELPER", tokenLife);
+                long tokenLife = ProxyToQbInst.GetINI("ROAHELPER", "TOKENLIFE");
 
                 // A TOKENLIFE of 0, meaning unset, falls back to the default. Any other value is
                 // raised to at least the minimum and has no upper cap. For example, if the minimum
                 // were 300, a setting of 60 would send 300.
-                if (data == 0)
-                    data = ConstAndStatics.ROAHELPERTOKENLIFE;
+                if (tokenLife == 0)
+                    tokenLife = ConstAndStatics.ROAHELPERTOKENLIFE;
                 else
-                    if (data < ConstAndStatics.ROAHELPERTOKENLIFE_MIN)
-                        data = ConstAndStatics.ROAHELPERTOKENLIFE_MIN;
+                    if (tokenLife < ConstAndStatics.ROAHELPERTOKENLIFE_MIN)
+                        tokenLife = ConstAndStatics.ROAHELPERTOKENLIFE_MIN;
 
                 // AdditionalRequest is itself used as the format string, so a literal brace in the
                 // custom URL, offering id or email would make string.Format throw; the catch turns
                 // that into ErrorCreatingAuthorizationURL.
                 string requestMsg = string.Format(AdditionalRequest +
                                                   "&oauth_token={0}&x_expiration_seconds={1}&x_oauth_scope=qbdt%3A%2F%2Foauthresponse",
-                                                           requestToken.Token, data);
+                                                           requestToken.Token, tokenLife);
                 return requestMsg;
             }
             catch (Exception ex)
@@ -177,10 +175,7 @@ namespace ROAHelper.Utils
                 url = string.Format(ConstAndStatics.OAUTH_API, url, qbdtAppId);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
-                var timeout = "TIMEOUT";
-                int intTimeOut = 0;
-
-                intTimeOut = ProxyToQbInst.GetINI("ROAHELPER", timeout);
+                int intTimeOut = ProxyToQbInst.GetINI("ROAHELPER", "TIMEOUT");
                 // A TIMEOUT of 0 means unset. Any set value is never allowed below INT_TIMEOUT, so
                 // the INI can lengthen the timeout but not shorten it.
                 if (intTimeOut == 0)
@@ -270,10 +265,7 @@ namespace ROAHelper.Utils
                 url = string.Format(ConstAndStatics.OAUTH_API, url, qbdtAppId);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
-                var timeout = "TIMEOUT";
-                int intTimeOut = 0;
-
-                intTimeOut = ProxyToQbInst.GetINI("ROAHELPER", timeout);
+                int intTimeOut = ProxyToQbInst.GetINI("ROAHELPER", "TIMEOUT");
                 if (intTimeOut == 0)
                 {
                     request.Timeout = ConstAndStatics.INT_TIMEOUT;
@@ -353,9 +345,9 @@ namespace ROAHelper.Utils
                 consumerContext.ConsumerSecret = creds.ConsumerKeySecret;
                 consumerContext.SignatureMethod = "HMAC-SHA1";
 
-                string requestTokens = options.IppOAuth;
-                string requestTokenURL = requestTokens + "/oauth/v1/get_request_token";
-                string accessTokenURL = requestTokens + "/oauth/v1/get_access_token";
+                string oauthBaseUrl = options.IppOAuth;
+                string requestTokenURL = oauthBaseUrl + ConstAndStatics.REQUEST_API;
+                string accessTokenURL = oauthBaseUrl + ConstAndStatics.ACCESS_API;
 
                 OAuthSession session =
                        new OAuthSession(consumerContext, requestTokenURL, requestTokenURL, accessTokenURL, ConstAndStatics.OAUTH_CALLBACK_URL);
@@ -443,8 +435,7 @@ namespace ROAHelper.Utils
                         {
                             string jsonData = new StreamReader(stream).ReadToEnd();
                             System.Web.Script.Serialization.JavaScriptSerializer js = new System.Web.Script.Serialization.JavaScriptSerializer();
-                            ROAHelper.Model.User deserializedResult = null;
-                            deserializedResult = js.Deserialize<ROAHelper.Model.User>(jsonData);
+                            ROAHelper.Model.User deserializedResult = js.Deserialize<ROAHelper.Model.User>(jsonData);
                             // Only the first full name is taken; an empty fullName list throws and
                             // is mapped to ErrorExtractVerifierAndAccessToken.
                             if (deserializedResult.fullName != null)
@@ -746,7 +737,7 @@ namespace ROAHelper.Utils
                 dratetiaOpts.UserEmailID = HttpUtility.UrlDecode(dratetiaOpts.UserEmailID);
                 // With no email, the read-only username flag is forced off, otherwise the page
                 // would lock an empty user id.
-                if ((dratetiaOpts.UserEmailID == null) || (dratetiaOpts.UserEmailID == string.Empty) || (dratetiaOpts.UserEmailID == ""))
+                if (string.IsNullOrEmpty(dratetiaOpts.UserEmailID))
                 {
                     dratetiaOpts.IsUserIdReadOnly = false; //no-email id, then we will see generic OAuth2.0 UI//     
                 }
@@ -758,17 +749,15 @@ namespace ROAHelper.Utils
 
                 dratetiaOpts.UserEmailID = HttpUtility.UrlEncode(dratetiaOpts.UserEmailID); //Encoding it for special characters, to be used further
 
-                var tokenLife = "TOKENLIFE";
-                long data = 0;
-                data = ProxyToQbInst.GetINI("ROAHELPER", tokenLife);
+                long tokenLife = ProxyToQbInst.GetINI("ROAHELPER", "TOKENLIFE");
                 // Same TOKENLIFE rule as in GetAuthenticationURL: 0 means use the default, and
                 // anything below the minimum is raised to the minimum.
-                if (data == 0)
-                    data = ConstAndStatics.ROAHELPERTOKENLIFE;
-                else if (data < ConstAndStatics.ROAHELPERTOKENLIFE_MIN)
-                    data = ConstAndStatics.ROAHELPERTOKENLIFE_MIN;
+                if (tokenLife == 0)
+                    tokenLife = ConstAndStatics.ROAHELPERTOKENLIFE;
+                else if (tokenLife < ConstAndStatics.ROAHELPERTOKENLIFE_MIN)
+                    tokenLife = ConstAndStatics.ROAHELPERTOKENLIFE_MIN;
 
-                queryParameters.Add("x_expiration_seconds", data.ToString());
+                queryParameters.Add("x_expiration_seconds", tokenLife.ToString());
 
                 // The authorization state is checked before CreateWebSignInRequestAsync builds the
                 // sign-in request.
@@ -1075,9 +1064,7 @@ namespace ROAHelper.Utils
             Intuit.Spc.Authorization.Data.UserInfoResponse userInfo = null;
             try
             {
-                Intuit.Spc.Authorization.Data.UserInfoResponse userInfoResponse =
-                await AuthorizationClientFactory.CreateAuthorizationClient(options).RetrieveUserInfoAsync();
-                userInfo = userInfoResponse;
+                userInfo = await AuthorizationClientFactory.CreateAuthorizationClient(options).RetrieveUserInfoAsync();
 
             }
             catch (Exception ex)
@@ -1104,11 +1091,7 @@ namespace ROAHelper.Utils
             };
             try
             {
-                UserInfoResponse userInfoResponse = Task.Run<UserInfoResponse>(() =>
-                {
-                    Task<UserInfoResponse> task = GetUserInformation(optionsObj);
-                    return task;
-                }).Result;
+                UserInfoResponse userInfoResponse = Task.Run<UserInfoResponse>(() => GetUserInformation(optionsObj)).Result;
                 if (userInfoResponse != null)
                 {
                     authId = userInfoResponse.UserId;
@@ -1269,8 +1252,8 @@ namespace ROAHelper.Utils
 
             // A plain substring match, so the marker anywhere in the URL, including inside a query
             // value, counts as the redirect.
-            string Checkpoint1 = "https://oauth2.intuit.com/nativeredirect/v1";
-            if (RedirectedURL.Contains(Checkpoint1))
+            string nativeRedirectUrl = "https://oauth2.intuit.com/nativeredirect/v1";
+            if (RedirectedURL.Contains(nativeRedirectUrl))
             {
                 retVal = true;
             }
