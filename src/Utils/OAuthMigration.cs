@@ -112,22 +112,21 @@ namespace ROAHelper.Utils
                 QBEnvironment env = QBEnvironment.CreateQBEnvironment();
                 // This is the default endpoint. A non-empty OAUTH1_REVOKE value from the
                 // environment replaces it.
-                string revokeUrlKey = "https://oauth.intuit.com/oauth/v1/revoke_access_token";
+                string revokeUrl = "https://oauth.intuit.com/oauth/v1/revoke_access_token";
                 string revokeUrlValue = string.Empty;
                 if (env != null)
                     revokeUrlValue = env.ReadBaseURLForKey("OAUTH1_REVOKE");
                 if (!string.IsNullOrEmpty(revokeUrlValue))
-                    revokeUrlKey = revokeUrlValue; 
+                    revokeUrl = revokeUrlValue; 
 
                 OAuthWebRequestProcessor oah = new OAuthWebRequestProcessor(creds);
                 // The signature covers the URL and method, so both must match the request sent
                 // below.
-                string oauthHeaderValue = oah.GenerateOAuthHeader(revokeUrlKey, "GET");
+                string oauthHeaderValue = oah.GenerateOAuthHeader(revokeUrl, "GET");
 
-                WebRequest webRequest = WebRequest.Create(revokeUrlKey);
+                WebRequest webRequest = WebRequest.Create(revokeUrl);
                 webRequest.Method = "GET";
-                // 30000 ms is 30 seconds.
-                webRequest.Timeout = 30000;
+                webRequest.Timeout = ConstAndStatics.INT_TIMEOUT;
                 if (!String.IsNullOrEmpty(oauthHeaderValue))
                     webRequest.Headers.Add(HttpRequestHeader.Authorization, oauthHeaderValue);
 
@@ -186,10 +185,10 @@ namespace ROAHelper.Utils
 
             AuthorizationClient authorizationClient = GetInstance(option);
 
-            string cliendId = string.Empty;
+            string clientId = string.Empty;
             try
             {
-                cliendId = await authorizationClient.GetClientIdAsync();
+                clientId = await authorizationClient.GetClientIdAsync();
             }
             catch (Exception ex)
             {
@@ -197,7 +196,7 @@ namespace ROAHelper.Utils
                 TraceMessageLocal.Error("OAUTH2 MIGRATION - GetClientID Exception: " + ex.ToString());
             }
             
-            return cliendId;
+            return clientId;
         }
 
         private string FormPostBody(string clientid)
@@ -220,19 +219,19 @@ namespace ROAHelper.Utils
                 QBEnvironment env = QBEnvironment.CreateQBEnvironment();
                 // This is the default endpoint. A non-empty OAUTH_MIGRATE value from the
                 // environment replaces it.
-                string migrateUrlKey = "https://oauth.platform.intuit.com/oauth2/v1/tokens/migrate";
+                string migrateUrl = "https://oauth.platform.intuit.com/oauth2/v1/tokens/migrate";
                 string migrateUrlValue = string.Empty;
                 if (env != null)
                     migrateUrlValue = env.ReadBaseURLForKey("OAUTH_MIGRATE");
                 if (!string.IsNullOrEmpty(migrateUrlValue))
-                    migrateUrlKey = migrateUrlValue;
+                    migrateUrl = migrateUrlValue;
 
 
                 //Create OAuth 1 Header
                 try
                 {
                     OAuthWebRequestProcessor oah = new OAuthWebRequestProcessor(oAuth1Token);
-                    string oauthHeader = oah.GenerateOAuthHeader(migrateUrlKey, "POST");
+                    string oauthHeader = oah.GenerateOAuthHeader(migrateUrl, "POST");
 
 
                     // The async call runs on a pool thread through Task.Run before blocking on
@@ -245,9 +244,9 @@ namespace ROAHelper.Utils
                     failureString = failureString + " ClientID : " + clientid + "  ";
 
                     string postBody = FormPostBody(clientid);
-                    WebRequest webRequest = WebRequest.Create(migrateUrlKey);
+                    WebRequest webRequest = WebRequest.Create(migrateUrl);
                     webRequest.Method = methodType;
-                    webRequest.Timeout = 30000;
+                    webRequest.Timeout = ConstAndStatics.INT_TIMEOUT;
 
                     if (!string.IsNullOrEmpty(oauthHeader))
                         webRequest.Headers.Add(HttpRequestHeader.Authorization, oauthHeader);
