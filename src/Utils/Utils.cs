@@ -79,11 +79,9 @@ namespace ROAHelper.Utils
 	{
 		public IntPtr GetQBMainWindow()
 		{
-			IntPtr mainWindow;
 			try
 			{
-				mainWindow = FEATURESBRIDGE.GetQBMainWindow();
-				return mainWindow;
+				return FEATURESBRIDGE.GetQBMainWindow();
 			}
 			catch (Exception e)
 			{
@@ -94,54 +92,54 @@ namespace ROAHelper.Utils
 
 		public int GetINI(string keySection, string keyName)
 		{
-			int timePeriod = 0;
+			int value = 0;
 			System.Text.StringBuilder outputValue = new System.Text.StringBuilder(255);
 			try
 			{
-				string tempFile = FEATURESBRIDGE.GetQBDataFolder();
-				tempFile = tempFile + @"components\ROAHelper\ROAHelper.ini";
-				if (File.Exists(tempFile))
+				string iniFile = FEATURESBRIDGE.GetQBDataFolder();
+				iniFile = iniFile + @"components\ROAHelper\ROAHelper.ini";
+				if (File.Exists(iniFile))
 				{
 					int numResult = FEATURESBRIDGE.GetPrivateProfileString(keySection, keyName, "",
-					outputValue, 255, tempFile);
+					outputValue, 255, iniFile);
 					if (numResult > 0)
 					{
-						timePeriod = int.Parse(outputValue.ToString());
+						value = int.Parse(outputValue.ToString());
 					}
 				}
-				return timePeriod;
+				return value;
 			}
 			catch (Exception e)
 			{
 				Logger.TraceMessageLocal.Error("Failed to read customized " + keyName + "with error message " + e.ToString());
 			}
-			return timePeriod;
+			return value;
 		}
 
 		public int GetQbwINI(string keySection, string keyName)
 		{
-			int timePeriod = 0;
+			int value = 0;
 			System.Text.StringBuilder outputValue = new System.Text.StringBuilder(255);
 			try
 			{
-				string tempFile = FEATURESBRIDGE.GetQBDataFolder();
-				tempFile = tempFile + @"qbw.ini";
-				if (File.Exists(tempFile))
+				string iniFile = FEATURESBRIDGE.GetQBDataFolder();
+				iniFile = iniFile + @"qbw.ini";
+				if (File.Exists(iniFile))
 				{
 					int numResult = FEATURESBRIDGE.GetPrivateProfileString(keySection, keyName, "",
-					outputValue, 255, tempFile);
+					outputValue, 255, iniFile);
 					if (numResult > 0)
 					{
-						timePeriod = int.Parse(outputValue.ToString());
+						value = int.Parse(outputValue.ToString());
 					}
 				}
-				return timePeriod;
+				return value;
 			}
 			catch (Exception e)
 			{
 				Logger.TraceMessageLocal.Error("Failed to read customized " + keyName + "with error message " + e.ToString());
 			}
-			return timePeriod;
+			return value;
 		}
 
 		#region Dependencies
