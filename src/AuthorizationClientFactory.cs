@@ -90,10 +90,9 @@ namespace ROAHelper
 
             IdentityEnvironment identityEnvironment = AuthorizationClient.ConvertIdentityEnvironmentTextToEnumeration(identityEnv);
 
-            string enableVerboseLogs = "ENABLEOAUTH2SDKVERBOSELOGS";
             // Verbose library tracing is switched on only when the debugging setting in the ini
             // file equals 1.
-            if (DRATETIAHelper.ProxyToQbInst.GetQbwINI("debugging", enableVerboseLogs) == 1)
+            if (DRATETIAHelper.ProxyToQbInst.GetQbwINI("debugging", "ENABLEOAUTH2SDKVERBOSELOGS") == 1)
             {
                 Intuit.Spc.Authorization.Logger.TraceSourceLevels = System.Diagnostics.SourceLevels.Verbose;
             }

@@ -25,10 +25,7 @@ namespace ROAHelper.Utils
             public String strPrompt;
         }
 
-        /// <summary>
-        /// Equal to IntPtr.Zero.
-        /// </summary>
-        IntPtr NullPtr = (IntPtr)((int)(0));
+        IntPtr NullPtr = IntPtr.Zero;
         /// <summary>
         /// Makes the call fail instead of showing a prompt.
         /// </summary>
