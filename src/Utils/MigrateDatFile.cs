@@ -319,12 +319,12 @@ namespace ROAHelper.Utils
                         {
                             DRATETIAOptions op = new DRATETIAOptions(oiiUser, false);
                             op.OfferingId = Model.OfferingID.IntuitSbgQuickbooksWinUs;
-                            string guidRet = string.Empty;
+                            string userName = string.Empty;
 
                             // A tracking event is recorded on every path below: success, failure
                             // or no tokens found. Each event is recorded under either the
                             // web-registration code or the file-open code.
-                            result = OAuthMigration.MigrateFromOAuth1ToOAuth2(oAuth1Creds, op, ref guidRet);
+                            result = OAuthMigration.MigrateFromOAuth1ToOAuth2(oAuth1Creds, op, ref userName);
 
                             if (result)
                             {
@@ -421,9 +421,9 @@ namespace ROAHelper.Utils
                     {
                         // Only the first full name is used. An empty, non-null list throws here,
                         // which is logged and skips the remaining assignments.
-                        Intuit.Spc.Authorization.Data.FullName userName = userDetails.FullNames[0];
-                        oAuth1Creds.FName = userName.GivenName;
-                        oAuth1Creds.LName = userName.Surname;
+                        Intuit.Spc.Authorization.Data.FullName fullName = userDetails.FullNames[0];
+                        oAuth1Creds.FName = fullName.GivenName;
+                        oAuth1Creds.LName = fullName.Surname;
                     }
                     oAuth1Creds.AuthId = userDetails.UserId;
                     oAuth1Creds.Email = userDetails.Username;
@@ -764,8 +764,7 @@ namespace ROAHelper.Utils
                 {
                     if (pair.Key <= limit)
                     {
-                        string val = pair.Value;
-                        validFiles.Add(val);
+                        validFiles.Add(pair.Value);
                     }
                 }
             }
@@ -837,17 +836,14 @@ namespace ROAHelper.Utils
         {
             try
             {
-                List<string> allEmails = new List<string>();
 
                 Regex xmlReg = new Regex(Regex.Escape("<OauthDetails>") + "(.*?)" + Regex.Escape("</OauthDetails>"));
                 MatchCollection xmlRegData = xmlReg.Matches(data);
-                Dictionary<string, OAuth1Tokens> tokenAndTime = new Dictionary<string, OAuth1Tokens>();
 
-                foreach (Match o1 in xmlRegData)
+                foreach (Match match in xmlRegData)
                 {
-                    string mailToken = o1.Groups[1].Value;
+                    string mailToken = match.Groups[1].Value;
 
-                    OAuth1Tokens tokens = new OAuth1Tokens();
                     string consumerKey = Regex.Match(mailToken, "<ConsumerKey>(.*?)</ConsumerKey>").Groups[1].Value;
                     string consumerKeyScr = Regex.Match(mailToken, "<ConsumerSecret>(.*?)</ConsumerSecret>").Groups[1].Value;
                     string accessKey = Regex.Match(mailToken, "<AccessKey>(.*?)</AccessKey>").Groups[1].Value;
@@ -885,7 +881,6 @@ namespace ROAHelper.Utils
                 XmlDocument emailsDoc = new XmlDocument();
                 emailsDoc.LoadXml(data);
                 XmlNodeList xOAuthDetails = emailsDoc.GetElementsByTagName("OauthDetails");
-                Dictionary<string, OAuth1Tokens> tokenAndTime = new Dictionary<string, OAuth1Tokens>();
 
                 foreach (XmlNode xml in xOAuthDetails)
                 {
@@ -929,7 +924,7 @@ namespace ROAHelper.Utils
                 XmlDocument emailsDoc = new XmlDocument();
                 emailsDoc.LoadXml(data);
                 XmlNodeList xOAuthDetails = emailsDoc.GetElementsByTagName("OauthDetails");
-                Dictionary<string, OAuth1Tokens> tokenAndTime = new Dictionary<string, OAuth1Tokens>();
+                Dictionary<string, OAuth1Tokens> tokensByUserId = new Dictionary<string, OAuth1Tokens>();
 
                 foreach (XmlNode xml in xOAuthDetails)
                 {
@@ -951,13 +946,13 @@ namespace ROAHelper.Utils
                     {
                         // A second usable entry with the same user id makes Add throw
                         // ArgumentException. The general catch logs that and returns null.
-                        tokenAndTime.Add(tokens.UserId, tokens);
+                        tokensByUserId.Add(tokens.UserId, tokens);
                     }
                 }
 
-                if (tokenAndTime.ContainsKey(emailID))
+                if (tokensByUserId.ContainsKey(emailID))
                 {
-                    OAuth1Tokens tokens = tokenAndTime[emailID];
+                    OAuth1Tokens tokens = tokensByUserId[emailID];
                     if (null != tokens)
                     {
                         // Form oaCreds.
@@ -989,15 +984,14 @@ namespace ROAHelper.Utils
             OAuthCredentials oAuthCreds = null;
             try
             {
-                List<string> allEmails = new List<string>();
 
                 Regex xmlReg = new Regex(Regex.Escape("<OauthDetails>") + "(.*?)" + Regex.Escape("</OauthDetails>"));
                 MatchCollection xmlRegData = xmlReg.Matches(data);
-                Dictionary<string, OAuth1Tokens> tokenAndTime = new Dictionary<string, OAuth1Tokens>();
+                Dictionary<string, OAuth1Tokens> tokensByUserId = new Dictionary<string, OAuth1Tokens>();
 
-                foreach (Match o1 in xmlRegData)
+                foreach (Match match in xmlRegData)
                 {
-                    string mailToken = o1.Groups[1].Value;
+                    string mailToken = match.Groups[1].Value;
 
                     OAuth1Tokens tokens = new OAuth1Tokens();
                     tokens.ConsumerKey = Regex.Match(mailToken, "<ConsumerKey>(.*?)</ConsumerKey>").Groups[1].Value;
@@ -1013,13 +1007,13 @@ namespace ROAHelper.Utils
                     {
                         // A duplicate user id throws here as well, and the catch below returns
                         // null.
-                        tokenAndTime.Add(tokens.UserId, tokens);
+                        tokensByUserId.Add(tokens.UserId, tokens);
                     }
                 }
 
-                if (tokenAndTime.ContainsKey(emailID))
+                if (tokensByUserId.ContainsKey(emailID))
                 {
-                    OAuth1Tokens tokens = tokenAndTime[emailID];
+                    OAuth1Tokens tokens = tokensByUserId[emailID];
                     if (null != tokens)
                     {
                         // Form oaCreds.
