@@ -14,33 +14,33 @@ namespace ROAHelper.View
             String OIIUUsername = String.Empty;
             try
             {
-                WebRegDisplay oob_NET_Wrapper = new WebRegDisplay(currMajorVersion);
+                WebRegDisplay webRegDisplay = new WebRegDisplay(currMajorVersion);
 
-                WindowInteropHelper helper = new WindowInteropHelper(oob_NET_Wrapper);
+                WindowInteropHelper helper = new WindowInteropHelper(webRegDisplay);
 
                 Utils.ProxyToQb proxyToQb = new ROAHelper.Utils.ProxyToQb();
                 // Gives the dialog the main window's handle as owner, so the dialog stays in front
                 // of it.
                 helper.Owner = proxyToQb.GetQBMainWindow();
-                oob_NET_Wrapper.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                webRegDisplay.WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
                 // Only show the selection when saved accounts are present
-                if (oob_NET_Wrapper.ListOIIUsers.Count > 0)
+                if (webRegDisplay.ListOIIUsers.Count > 0)
                 {
-                    ROAHelper.Utils.Tracking.TrackEvent("oAuth2_Migration_WebReg_Account_Selection_Shown", String.Empty);
+                    ROAHelper.Utils.Tracking.TrackEvent(ROAHelper.Utils.TrackingConstants.TrackingCode.oAuth2_Migration_WebReg_Account_Selection_Shown, String.Empty);
 
                     // Blocks until the window closes; the result is read from the window
                     // afterwards.
-                    oob_NET_Wrapper.ShowDialog();
+                    webRegDisplay.ShowDialog();
 
-                    if (oob_NET_Wrapper.GetUserActon() == View.WebRegDisplay.UserAction.ACTION_OK)
+                    if (webRegDisplay.GetUserActon() == View.WebRegDisplay.UserAction.ACTION_OK)
                     {
-                        OIIUUsername = oob_NET_Wrapper.StrSelectedOIIUser;
+                        OIIUUsername = webRegDisplay.StrSelectedOIIUser;
                     }
                 }
                 else
                 {
-                    ROAHelper.Utils.Tracking.TrackEvent("oAuth2_Migration_WebReg_Account_Selection_Not_Shown", String.Empty);
+                    ROAHelper.Utils.Tracking.TrackEvent(ROAHelper.Utils.TrackingConstants.TrackingCode.oAuth2_Migration_WebReg_Account_Selection_Not_Shown, String.Empty);
                 }
             }
             catch (System.Exception e)

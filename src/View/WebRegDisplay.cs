@@ -60,10 +60,10 @@ namespace ROAHelper.View
         public WebRegDisplay(int currMajorVersion)
         {
             InitializeComponent();
-            int errno = 0;
+            int emailCount = 0;
             // A null array makes the List constructor throw; ShowAccountsDisplay catches it and
             // returns an empty name.
-            string[] arrayStrings = ROAHelper.Utils.MigrateDatFile.GetAllEmails(currMajorVersion, ref errno);
+            string[] arrayStrings = ROAHelper.Utils.MigrateDatFile.GetAllEmails(currMajorVersion, ref emailCount);
             ListOIIUsers = new List<String>(arrayStrings);
         }
         /// <summary>
@@ -100,7 +100,7 @@ namespace ROAHelper.View
         /// <param name="e"></param>
         private void btn_OK_Click(object sender, RoutedEventArgs e)
         {
-            ROAHelper.Utils.Tracking.TrackEvent("oAuth2_Migration_WebReg_SelectedAccount", String.Empty);
+            ROAHelper.Utils.Tracking.TrackEvent(ROAHelper.Utils.TrackingConstants.TrackingCode.oAuth2_Migration_WebReg_SelectedAccount, String.Empty);
             SetUserAction(UserAction.ACTION_OK);
             CloseAccountSelectionWindow();
         }
@@ -112,7 +112,7 @@ namespace ROAHelper.View
         /// <param name="e"></param>
         private void btn_Cancel_Click(object sender, RoutedEventArgs e)
         {
-            ROAHelper.Utils.Tracking.TrackEvent("oAuth2_Migration_WebReg_ChooseOtherAccount", String.Empty);
+            ROAHelper.Utils.Tracking.TrackEvent(ROAHelper.Utils.TrackingConstants.TrackingCode.oAuth2_Migration_WebReg_ChooseOtherAccount, String.Empty);
             SetUserAction(UserAction.ACTION_CANCEL);
             CloseAccountSelectionWindow();
         }
@@ -127,7 +127,7 @@ namespace ROAHelper.View
             if (bIsClosing == false)
             {
                 // Reached only when the window was closed without OK or Cancel.
-                ROAHelper.Utils.Tracking.TrackEvent("oAuth2_Migration_WebReg_Cancelled", String.Empty);
+                ROAHelper.Utils.Tracking.TrackEvent(ROAHelper.Utils.TrackingConstants.TrackingCode.oAuth2_Migration_WebReg_Cancelled, String.Empty);
             }
             // Reset so the next window starts out treating a close as a title-bar close.
             bIsClosing = false;
@@ -197,7 +197,7 @@ namespace ROAHelper.View
             try
             {
                 // Process the OII User to mask them before showing them on the window
-                List<String> maskedOIIUsers = (new List<String>(ListOIIUsers)).Select(x => MaskString(x)).ToList();
+                List<String> maskedOIIUsers = ListOIIUsers.Select(x => MaskString(x)).ToList();
 
                 ComboBox accounts = sender as ComboBox;
                 accounts.ItemsSource = maskedOIIUsers;
