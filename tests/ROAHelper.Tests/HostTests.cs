@@ -10,8 +10,8 @@ using Xunit;
 namespace ROAHelper.Tests
 {
     /// <summary>
-    /// Jobs 6, 10 and 11 and the host's INI settings, through ProxyToQb and the FeaturesBridge
-    /// stand-in as the application runs them.
+    /// The ECR status, the hard token expiry, the pre-MFA warning and the host's INI settings,
+    /// through ProxyToQb and the FeaturesBridge stand-in as the application runs them.
     /// </summary>
     public class HostTests
     {

@@ -10,9 +10,9 @@ using Xunit;
 namespace ROAHelper.Tests
 {
     /// <summary>
-    /// Jobs 8 and 9: the sign-ins that earlier installations saved under CommonApplicationData
-    /// (/usr/share under Mono), protected as the FeaturesBridge stand-in unprotects them: the
-    /// entropy's bytes, then the plain bytes.
+    /// Saved accounts and their migration to OAuth2: the sign-ins that earlier installations saved
+    /// under CommonApplicationData (/usr/share under Mono), protected as the FeaturesBridge
+    /// stand-in unprotects them: the entropy's bytes, then the plain bytes.
     /// </summary>
     public class MigrationTests : IDisposable
     {

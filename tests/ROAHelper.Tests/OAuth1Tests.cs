@@ -7,7 +7,7 @@ using Xunit;
 namespace ROAHelper.Tests
 {
     /// <summary>
-    /// Job 7: the OAuth1 consumer, session and token exchange against the provider on the listener.
+    /// The OAuth1 consumer, session and token exchange against the provider on the listener.
     /// </summary>
     public class OAuth1Tests
     {

@@ -12,7 +12,8 @@ using Xunit;
 namespace ROAHelper.Tests
 {
     /// <summary>
-    /// Jobs 1 to 5 on a user signed in through the sign-in SDK's client.
+    /// Sign-in, headers, sign-out, token refresh and the auth id of a user signed in through the
+    /// sign-in SDK's client.
     /// </summary>
     public class OAuth2Tests
     {

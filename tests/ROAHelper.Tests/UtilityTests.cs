@@ -13,7 +13,8 @@ using Xunit;
 namespace ROAHelper.Tests
 {
     /// <summary>
-    /// Jobs 12 to 15, and the log every job writes to.
+    /// Endpoints, response and query-string checks, XML helpers, token files, error texts and the
+    /// token remover, and the log every call writes to.
     /// </summary>
     public class UtilityTests
     {
