@@ -104,8 +104,7 @@ namespace ROAHelper.ConfigHelper
         /// <returns>Returns Config file Path, if not returns empty string</returns>
         public string GetConfigurationFilePath()
         {
-            string strPath = string.Empty;
-            strPath = DRATETIAHelper.ProxyToQbInst.GetDataFolder();
+            string strPath = DRATETIAHelper.ProxyToQbInst.GetDataFolder();
             if (!string.IsNullOrEmpty(strPath))
             {
                 strPath += QB_ENVIRONMENT_LOCATION;
@@ -310,10 +309,10 @@ namespace ROAHelper.ConfigHelper
                 objectType, null
                 );
             String packet = string.Empty;
-            using (StringWriterWithEncoding temp = new StringWriterWithEncoding(Encoding.UTF8))
+            using (StringWriterWithEncoding writer = new StringWriterWithEncoding(Encoding.UTF8))
             {
-                xmlParser.Serialize(temp, data);
-                packet = temp.ToString();
+                xmlParser.Serialize(writer, data);
+                packet = writer.ToString();
             }
             return packet;
         }
@@ -325,10 +324,10 @@ namespace ROAHelper.ConfigHelper
                 );
 
             String packet = string.Empty;
-            using (StringWriterWithEncoding temp = new StringWriterWithEncoding(Encoding.UTF8))
+            using (StringWriterWithEncoding writer = new StringWriterWithEncoding(Encoding.UTF8))
             {
-                xmlParser.Serialize(temp, data);
-                packet = temp.ToString();
+                xmlParser.Serialize(writer, data);
+                packet = writer.ToString();
             }
             return packet;
         }
